@@ -1,0 +1,99 @@
+using System;
+using System.Collections;
+using System.Reflection;
+
+namespace SaveIt.TypeSerializer
+{
+    /// <summary>
+    /// A serializer which serializes any enumerable type (e.g. List, IList, IDictionary etc.)
+    /// </summary>
+    public class EnumerableSerializer : ITypeSerializer
+    {
+        public bool IsUsable(Type type)
+        {
+            // Looked up by name, so any type with an interface named IEnumerable matches. Strings
+            // match too, if this serializer is asked about them first.
+            return type.GetInterface("IEnumerable") != null;
+        }
+
+        public void Serialize(object what, SaveContext context)
+        {
+            IEnumerable enumerable = (what as IEnumerable);
+
+            int i = 0;
+            foreach (var item in enumerable)
+            {
+                context.Save(item, i.ToString());
+                i++;
+            }
+            context.Save(i, "[Count]");
+        }
+
+        public void Deserialize(Type type, LoadContext context)
+        {
+            //create list
+            object instance = context.CurrentInstance;
+            if (context.CurrentInstance == null)
+            {
+                instance = Activator.CreateInstance(type);
+                context.CurrentInstance = instance;
+            }
+            var count = context.Load<int>("[Count]");
+            if (count < 0)
+                throw new SaveItInvalidDataException("Invalid element count: " + count);
+
+            object[] rawValues = new object[count];
+            int loadCount = 0;
+            Action onFinishedLoading = () =>
+            {
+                // Only IList and IDictionary instances are filled. Any other enumerable is created
+                // but stays empty.
+                if (instance is IList)
+                {
+                    var list = instance as IList;
+                    for (int i = 0; i < count; i++)
+                    {
+                        list.Add(rawValues[i]);
+                    }
+                }
+                else if (instance is IDictionary)
+                {
+                    var dict = instance as IDictionary;
+
+                    for (int i = 0; i < count; i++)
+                    {
+                        // Dictionary entries come back as boxed KeyValuePair objects, so Key and
+                        // Value are read by reflection. A duplicate key makes Add throw.
+                        var raw_type = rawValues[i].GetType();
+                        var prop_key = raw_type.GetProperty("Key");
+                        var prop_value = raw_type.GetProperty("Value");
+                        var kvp_key = prop_key.GetValue(rawValues[i], null);
+                        var kvp_value = prop_value.GetValue(rawValues[i], null);
+
+                        dict.Add(kvp_key, kvp_value);
+                    }
+                }
+            };
+
+            for (int i = 0; i < count; i++)
+            {
+                int index = i;
+                context.Load(i.ToString(), result =>
+                {
+                    rawValues[index] = result;
+                    loadCount++;
+                    if (loadCount == count)
+                    {
+                        onFinishedLoading();
+                    }
+                });
+            }
+
+            //handle zero-length arrays immediately instead of in the loop above
+            if (count == 0)
+            {
+                onFinishedLoading();
+            }
+        }
+    }
+}

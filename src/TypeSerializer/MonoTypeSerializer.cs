@@ -1,0 +1,23 @@
+using System;
+
+namespace SaveIt.TypeSerializer
+{
+    public class MonoTypeSerializer : ITypeSerializer
+    {
+        public virtual bool IsUsable(Type type)
+        {
+            return type == typeof(Type);
+        }
+
+        public virtual void Serialize(object what, SaveContext context)
+        {
+            context.Save(((Type)what).GetSaveItTypeName());
+        }
+
+        public virtual void Deserialize(Type type, LoadContext context)
+        {
+            string name = context.Load<string>();
+            context.CurrentInstance = Type.GetType(name);
+        }
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace SaveIt.TypeSerializer.Unity {
+	/// <summary>
+	/// Serializer for GameObject.
+	/// </summary>
+	public class GameObjectSerializer : ClassSerializer {
+		/// <summary>
+		/// Invoked with the new object and its saved unique id, only when a handler is attached and
+		/// the object still exists.
+		/// </summary>
+		public static Action<GameObject, string> Created;
+
+		public GameObjectSerializer() {
+		}
+
+		public override bool IsUsable(Type type) {
+			return type == typeof(GameObject);
+		}
+
+		public override void Serialize(object what, SaveContext context) {
+			GameObject instance = what as GameObject;
+
+			// instance ID
+			context.Save(instance.GetUniqueId(), "[UniqueId]");
+
+			SerializeMembers(what, context);
+
+			Saveable saveable = instance.GetComponent<Saveable>();
+
+			// find resource
+			if (saveable != null && saveable.Prefab != null) {
+				ResourceEntry[] resourceEntries = context.ResourceEntries;
+				// The match needs both the prefab's name and the GameObject type name; if no entry
+				// matches, resourceEntry is null and the next line throws.
+				ResourceEntry resourceEntry = resourceEntries.FirstOrDefault(entry => entry.Name == saveable.Prefab.name
+				                                                                      &&
+				                                                                      entry.TypeName ==
+				                                                                      typeof (GameObject).FullName);
+				context.Save(resourceEntry.Name, "[PrefabPath]");
+			}
+
+			// children
+			if (saveable == null || saveable.SaveChildren) {
+				// Children are recorded by name only, so two children with the same name resolve
+				// to the same Transform on load.
+				context.Save(instance.transform.childCount, "[ChildCount]");
+				for (int index = 0; index < instance.transform.childCount; ++index) {
+					context.Save(instance.transform.GetChild(index).name, "[Child." + index + "]");
+				}
+			}
+
+			// components
+			UnityEngine.Component[] components = instance.GetComponents<UnityEngine.Component>();
+			// Counts only the components actually written, so skipped null or ignored components
+			// leave no gaps in the saved indices.
+			int componentIndex = 0;
+			for (int index = 0; index < components.Length; ++index) {
+				if (components[index] == null) {
+					continue;
+				}
+
+				// check if we need to ignore that component
+				if (saveable != null && saveable.ComponentsToIgnore.Contains(components[index].GetType())) {
+					continue;
+				}
+
+				// A component whose runtime type is exactly Behaviour is stored by a name taken
+				// from its ToString text, with a '$' prefix, instead of an assembly-qualified type
+				// name.
+				if (components[index].GetType() != typeof (UnityEngine.Behaviour)) {
+					context.Save(components[index].GetType().GetSaveItTypeName(), "[Component." + componentIndex + ".Type]");
+				}
+				else {
+					// For example "Player (UnityEngine.Foo)" on an object named "Player" becomes
+					// "Foo".
+					string systemTypeName = components[index].ToString().Replace(instance.name, string.Empty).Replace("(", string.Empty).Replace(")", string.Empty).Trim().Replace("UnityEngine.", string.Empty);
+					context.Save("$" + systemTypeName, "[Component." + componentIndex + ".Type]");
+				}
+
+				context.Save(components[index], "[Component." + componentIndex + ".Value]");
+
+				componentIndex++;
+			}
+
+			// Written after the loop because the count is known only once the skips are done; the
+			// loader reads it first to walk the indices.
+			context.Save(componentIndex, "[ComponentCount]");
+		}
+
+		/// <summary>
+		/// Removes every component that was not listed in the save, except types the Saveable
+		/// ignores.
+		/// </summary>
+		private void CleanComponents(LoadContext context, GameObject instance) {
+			Saveable saveable = instance.GetComponent<Saveable>();
+
+			int numberOfComponents = context.Load<int>("[ComponentCount]");
+			List<UnityEngine.Component> serializedComponents = new List<UnityEngine.Component>();
+			for (int index = 0; index < numberOfComponents; ++index) {
+				string fullyQualifiedType = context.Load<string>("[Component." + index + ".Type]");
+
+				UnityEngine.Component component;
+				// A leading '$' marks a name saved from ToString, looked up by string rather than
+				// by Type.
+				if (fullyQualifiedType[0] == '$') {
+					component = instance.GetComponent(fullyQualifiedType.Remove(0, 1));
+				}
+				else {
+					component = instance.GetComponent(Type.GetType(fullyQualifiedType));
+				}
+
+				if (component != null) {
+					serializedComponents.Add(component);
+				}
+			}
+
+			UnityEngine.Component[] instanceComponents = instance.GetComponents<UnityEngine.Component>();
+			var componentsToDestroy = instanceComponents.Except(serializedComponents)
+				.Where(c => saveable == null || !saveable.ComponentsToIgnore.Contains(c.GetType())).ToArray();
+			// Repeats until every entry reports destroyed, since DestroyImmediate can fail while
+			// another component still depends on it.
+			while (componentsToDestroy.Any(c => c != null)) {
+				foreach (var component in componentsToDestroy) {
+					if (saveable == null || !saveable.ComponentsToIgnore.Contains(component.GetType())) {
+						Object.DestroyImmediate(component);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Destroys children whose names were not saved; does nothing if the Saveable turns off
+		/// child saving.
+		/// </summary>
+		private static void CleanChildren(LoadContext context, GameObject instance) {
+			Saveable saveable = instance.GetComponent<Saveable>();
+			if (saveable == null || saveable.SaveChildren) {
+				int numberOfChildren = context.Load<int>("[ChildCount]");
+				var serializedChildren = new List<Transform>();
+				for (int index = 0; index < numberOfChildren; ++index) {
+					string childName = context.Load<string>("[Child." + index + "]");
+					Transform child = instance.transform.Find(childName);
+					if (child) {
+						serializedChildren.Add(child);
+					}
+				}
+
+				var instanceChildren = new List<Transform>();
+				for (int index = 0; index < instance.transform.childCount; ++index) {
+					instanceChildren.Add(instance.transform.GetChild(index));
+				}
+
+				var childrenToDestroy = instanceChildren.Except(serializedChildren).ToArray();
+				foreach (var child in childrenToDestroy) {
+					Object.DestroyImmediate(child.gameObject);
+				}
+			}
+		}
+
+		private void NotifyGameObjectCreation(string uniqueId, GameObject instance) {
+			if (Created != null && instance) {
+				Debug.Log(instance.name + " has been created.");
+				Created(instance, uniqueId);
+			}
+		}
+	}
+}

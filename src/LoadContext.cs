@@ -103,7 +103,7 @@ namespace SaveIt
         }
 
         public LoadContext()
-            : this(null, null)
+            : this((ITableSerializer)null, null)
         {
         }
 

@@ -93,7 +93,7 @@ namespace SaveIt
         }
 
         public SaveContext()
-            : this(null, null)
+            : this((ITableSerializer)null, null)
         {
         }
 

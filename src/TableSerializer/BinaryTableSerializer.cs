@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using SaveIt.ICSharpCode.SharpZipLib.Zip;
-using SaveIt.ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 
 namespace SaveIt.TableSerializer
 {

@@ -23,7 +23,7 @@ namespace SaveIt.TypeSerializer
                 context.Save(array.GetLength(dimension));
             }
 
-            List<object> savedValues = ArrayHelper.FlattenMulti(array);
+            List<object> savedValues = ArrayHelper.FlattenMulti(array, null, 0, null);
             for (int i = 0; i < savedValues.Count; i++)
             {
                 context.Save(savedValues[i]);
@@ -68,7 +68,7 @@ namespace SaveIt.TypeSerializer
             {
                 Array castArray = (Array)array;
                 int idx = 0;
-                ArrayHelper.Dimensionalize(rawValues, castArray, 0, ref idx);
+                ArrayHelper.Dimensionalize(rawValues, castArray, 0, ref idx, null);
             };
 
             //load array elements

@@ -26,9 +26,9 @@ namespace SaveIt.TypeSerializer.Unity {
 			GameObject instance = what as GameObject;
 
 			// instance ID
-			context.Save(instance.GetUniqueId(), "[UniqueId]");
+			context.Save(UniqueIdentifier.GetUniqueId(instance), "[UniqueId]");
 
-			SerializeMembers(what, context);
+			SerializeMembers(what, context, null);
 
 			Saveable saveable = instance.GetComponent<Saveable>();
 

@@ -6,7 +6,7 @@ namespace SaveIt.TypeSerializer
     {
         public virtual bool IsUsable(Type type)
         {
-            return type == typeof(Type);
+            return typeof(Type).IsAssignableFrom(type);
         }
 
         public virtual void Serialize(object what, SaveContext context)

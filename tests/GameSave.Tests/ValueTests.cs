@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using SaveIt;
 using UnityEngine;
@@ -64,6 +66,63 @@ namespace GameSave.Tests
             Assert.Equal(42, loaded.Secret);
             Assert.Equal("shared", loaded.First.Label);
             Assert.Same(loaded.First, loaded.Second);
+        }
+        [Fact]
+        public void ValuesBySlotAndNameAndCycles()
+        {
+            var a = new Node { Label = "a" };
+            a.Next = new Node { Label = "b", Next = a };
+            var stream = new MemoryStream();
+            var save = SaveContext.ToStream(stream);
+            save.Save(3);
+            save.Save("text");
+            save.Save(new Vector2(1, 2));
+            save.Save(new Vector4(1, 2, 3, 4));
+            save.Save(new Quaternion(0, 0, 0, 1));
+            save.Save(new Color32(1, 2, 3, 4));
+            save.Save<string>(null);
+            save.Save(Mood.Calm, "mood");
+            save.Save(a, "cycle");
+            save.Flush();
+            stream.Position = 0;
+
+            var load = LoadContext.FromStream(stream);
+            Assert.Equal(3, load.Load<int>());
+            Assert.Equal("text", load.Load<string>());
+            Assert.Equal(new Vector2(1, 2), load.Load<Vector2>());
+            Assert.Equal(new Vector4(1, 2, 3, 4), load.Load<Vector4>());
+            Assert.Equal(new Quaternion(0, 0, 0, 1), load.Load<Quaternion>());
+            Assert.Equal(new Color32(1, 2, 3, 4), load.Load<Color32>());
+            Assert.Null(load.Load<string>());
+            Assert.Equal(Mood.Calm, load.Load<Mood>("mood"));
+            var cycle = load.Load<Node>("cycle");
+            Assert.Equal("b", cycle.Next.Label);
+            Assert.Same(cycle, cycle.Next.Next);
+            Assert.False(load.Exists("missing"));
+        }
+
+        [Fact]
+        public void CollectionsComeBack()
+        {
+            var node = new Node { Label = "n" };
+            var loaded = RoundTrip(new object[]
+            {
+                new[,] { { 1, 2, 3 }, { 4, 5, 6 } },
+                new[] { new[] { 1 }, new[] { 2, 3 } },
+                new[] { node, null, node },
+                new List<string> { "x", "y" },
+                new Dictionary<string, int> { { "one", 1 }, { "two", 2 } },
+                new List<Type> { typeof(Transform), typeof(Node) },
+            });
+
+            Assert.Equal(new[,] { { 1, 2, 3 }, { 4, 5, 6 } }, (int[,])loaded[0]);
+            Assert.Equal(new[] { 2, 3 }, ((int[][])loaded[1])[1]);
+            var nodes = (Node[])loaded[2];
+            Assert.Null(nodes[1]);
+            Assert.Same(nodes[0], nodes[2]);
+            Assert.Equal(new[] { "x", "y" }, (List<string>)loaded[3]);
+            Assert.Equal(2, ((Dictionary<string, int>)loaded[4])["two"]);
+            Assert.Equal(new[] { typeof(Transform), typeof(Node) }, (List<Type>)loaded[5]);
         }
     }
 }

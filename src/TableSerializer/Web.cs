@@ -14,8 +14,8 @@ namespace SaveIt.TableSerializer
     {
         private string url;
         /// <summary>
-        /// Holds the request after Serialize. For loading, the caller must have a finished WWW here
-        /// before Deserialize is called.
+        /// Holds the request after Serialize. For loading, a WWW handed in must be finished; without
+        /// one, Deserialize requests the url itself and waits for it.
         /// </summary>
         public UnityEngine.WWW WWW;
 
@@ -53,6 +53,14 @@ namespace SaveIt.TableSerializer
         /// <returns>Serialized Table from the URL</returns>
         public override SerializableTable Deserialize()
         {
+            if (WWW == null)
+            {
+                WWW = new UnityEngine.WWW(url);
+                while (!WWW.isDone)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+            }
             return DeserializeStream(new MemoryStream(WWW.bytes));
         }
 

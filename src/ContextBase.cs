@@ -24,6 +24,7 @@ namespace SaveIt {
 			new UnityObjectSerializer(),
 			new GameObjectSerializer(),
 			new ComponentSerializer(),
+			new MeshFilterSerializer(),
 			new TransformSerializer(),
 			new MaterialSerializer(),
 			new ShaderSerializer(),

@@ -92,6 +92,50 @@ namespace SaveIt.TypeSerializer.Unity {
 			context.Save(componentIndex, "[ComponentCount]");
 		}
 
+		public override void Deserialize(Type type, LoadContext context) {
+			string uniqueId = context.Load<string>("[UniqueId]");
+
+			GameObject instance = context.CurrentInstance as GameObject;
+			if (instance == null) {
+				instance = UniqueIdentifier.FindGameObjectWithUniqueId(uniqueId);
+				if (instance == null && context.Exists("[PrefabPath]")) {
+					string prefabPath = context.Load<string>("[PrefabPath]");
+					ResourceEntry resourceEntry = context.ResourceEntries.FirstOrDefault(entry => entry.Name == prefabPath
+					                                                                             && entry.TypeName == typeof (GameObject).FullName);
+					instance = (GameObject) Object.Instantiate(resourceEntry.Resource);
+				}
+				else if (instance == null) {
+					instance = new GameObject();
+				}
+				context.CurrentInstance = instance;
+			}
+
+			DeserializeMembers(instance, context, null);
+
+			CleanChildren(context, instance);
+
+			int numberOfComponents = context.Load<int>("[ComponentCount]");
+			for (int index = 0; index < numberOfComponents; ++index) {
+				string fullyQualifiedType = context.Load<string>("[Component." + index + ".Type]");
+				Type componentType;
+				if (fullyQualifiedType[0] == '$') {
+					UnityEngine.Component component = instance.GetComponent(fullyQualifiedType.Remove(0, 1));
+					if (component == null) {
+						continue;
+					}
+					componentType = component.GetType();
+				}
+				else {
+					componentType = Type.GetType(fullyQualifiedType);
+				}
+				context.LoadComponent("[Component." + index + ".Value]", instance, componentType);
+			}
+
+			CleanComponents(context, instance);
+
+			NotifyGameObjectCreation(uniqueId, instance);
+		}
+
 		/// <summary>
 		/// Removes every component that was not listed in the save, except types the Saveable
 		/// ignores.

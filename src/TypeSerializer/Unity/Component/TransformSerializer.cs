@@ -47,13 +47,13 @@ namespace SaveIt.TypeSerializer.Unity.Component {
 			
 			
 			
-			var localPosition = context.Load<Vector3>("[localPosition]");
+			var localPosition = instance.localPosition;
 			if (canSerializeLocalPosition) localPosition = context.Load<Vector3>("[localPosition]");
 			
-			var localRotation = context.Load<Quaternion>("[localRotation]");
+			var localRotation = instance.localRotation;
 			if (canSerializeLocalRotation) localRotation = context.Load<Quaternion>("[localRotation]");
 			
-			var localScale = context.Load<Vector3>("[localScale]");
+			var localScale = instance.localScale;
 			if (canSerializeLocalScale) localScale = context.Load<Vector3>("[localScale]");
 			
 			GameObject parent = null;

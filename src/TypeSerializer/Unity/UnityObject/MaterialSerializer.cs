@@ -72,7 +72,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
         {
             // A Material cannot be built without a shader, so the shader member is read before any
             // other member.
-            var shader = context.Load<UnityEngine.Shader>("[member:shader]");
+            var shader = context.Load<UnityEngine.Shader>("member:shader");
             var material = new UnityEngine.Material(shader);
 
             return material;

@@ -7,7 +7,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
     {
         public override bool IsUsable(Type type)
         {
-            return type.IsSubclassOf(typeof(Texture2D));
+            return type == typeof(Texture2D) || type.IsSubclassOf(typeof(Texture2D));
         }
 
         public override void Serialize(object what, SaveIt.SaveContext context)

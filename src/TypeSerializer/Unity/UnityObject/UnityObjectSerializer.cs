@@ -97,7 +97,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
                 return true;
             }
 
-            context.Save<string>(resourceName, "[SaveItName]");
+            context.Save<string>(entry.Name, "[SaveItName]");
             return true;
         }
 
@@ -145,7 +145,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
                 Debug.Log(name + ": " + what.GetType().FullName);
                 return false; 
             }
-            return false;
+            return true;
             
         }
 

@@ -12,7 +12,7 @@ public class Wallet : MonoBehaviour
 
 public static class Program
 {
-    static void Frame(params KeyCode[] pressed)
+    public static void Frame(params KeyCode[] pressed)
     {
         foreach (var key in pressed)
         {

@@ -74,7 +74,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None,
         F6,
         F9
     }

@@ -71,9 +71,7 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4
+        RGBA32
     }
 
     public class Texture : Object

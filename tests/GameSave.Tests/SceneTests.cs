@@ -24,25 +24,6 @@ namespace GameSave.Tests
             Application.LoadLevel("Arena");
         }
 
-        static void Frame(params KeyCode[] pressed)
-        {
-            foreach (var key in pressed)
-            {
-                Input.PressKey(key);
-            }
-            foreach (var message in new[] { "Update", "OnGUI" })
-            {
-                foreach (GameObject go in Object.FindObjectsOfType(typeof(GameObject)))
-                {
-                    if (go)
-                    {
-                        go.SendMessage(message);
-                    }
-                }
-            }
-            Input.EndFrame();
-        }
-
         static Stats Player
         {
             get { return GameObject.Find("Player").GetComponent<Stats>(); }
@@ -55,7 +36,7 @@ namespace GameSave.Tests
             Assert.True(Scene.IsLoading);
             Assert.Equal(100, Player.Health);
 
-            Frame();
+            Program.Frame();
 
             Assert.False(Scene.IsLoading);
             Assert.Single(Object.FindObjectsOfType(typeof(Stats)));
@@ -91,7 +72,7 @@ namespace GameSave.Tests
             quick.QuickSaveName = "quick" + Guid.NewGuid().ToString("N");
             string file = quick.QuickSaveName + ".saveIt";
             quick.EnableQuickLoadAndSave = false;
-            Frame(KeyCode.F6);
+            Program.Frame(KeyCode.F6);
             Assert.False(System.IO.File.Exists(file));
 
             quick.EnableQuickLoadAndSave = true;
@@ -101,18 +82,18 @@ namespace GameSave.Tests
             Assert.True(System.IO.File.Exists(file));
             System.IO.File.Delete(file);
             quick.gameObject.SendMessage("OnGUI");
-            Frame();
+            Program.Frame();
             Assert.False(System.IO.File.Exists(file));
-            Frame(KeyCode.F9);
+            Program.Frame(KeyCode.F9);
             Assert.False(Scene.IsLoading);
 
             Input.ReleaseKey(KeyCode.F6);
-            Frame();
-            Frame(KeyCode.F6);
+            Program.Frame();
+            Program.Frame(KeyCode.F6);
             Assert.True(System.IO.File.Exists(file));
             Input.ReleaseKey(KeyCode.F6);
-            Frame();
-            AssertRestoredAfterOneUpdate(() => Frame(KeyCode.F9));
+            Program.Frame();
+            AssertRestoredAfterOneUpdate(() => Program.Frame(KeyCode.F9));
         }
     }
 }

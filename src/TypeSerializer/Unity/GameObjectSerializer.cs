@@ -95,20 +95,17 @@ namespace SaveIt.TypeSerializer.Unity {
 		public override void Deserialize(Type type, LoadContext context) {
 			string uniqueId = context.Load<string>("[UniqueId]");
 
-			GameObject instance = context.CurrentInstance as GameObject;
-			if (instance == null) {
-				instance = UniqueIdentifier.FindGameObjectWithUniqueId(uniqueId);
-				if (instance == null && context.Exists("[PrefabPath]")) {
-					string prefabPath = context.Load<string>("[PrefabPath]");
-					ResourceEntry resourceEntry = context.ResourceEntries.FirstOrDefault(entry => entry.Name == prefabPath
-					                                                                             && entry.TypeName == typeof (GameObject).FullName);
-					instance = (GameObject) Object.Instantiate(resourceEntry.Resource);
-				}
-				else if (instance == null) {
-					instance = new GameObject();
-				}
-				context.CurrentInstance = instance;
+			GameObject instance = UniqueIdentifier.FindGameObjectWithUniqueId(uniqueId);
+			if (instance == null && context.Exists("[PrefabPath]")) {
+				string prefabPath = context.Load<string>("[PrefabPath]");
+				ResourceEntry resourceEntry = context.ResourceEntries.FirstOrDefault(entry => entry.Name == prefabPath
+				                                                                             && entry.TypeName == typeof (GameObject).FullName);
+				instance = (GameObject) Object.Instantiate(resourceEntry.Resource);
 			}
+			else if (instance == null) {
+				instance = new GameObject();
+			}
+			context.CurrentInstance = instance;
 
 			DeserializeMembers(instance, context, null);
 

@@ -33,7 +33,7 @@ public static class Program
 
     // Presses the key for one frame and releases it in the next, which also runs
     // SaveItComponent.Update: after a quick load, that frame completes the level switch.
-    static void Tap(KeyCode key)
+    public static void Tap(KeyCode key)
     {
         Frame(key);
         Input.ReleaseKey(key);

@@ -89,10 +89,8 @@ namespace GameSave.Tests
 
             Input.ReleaseKey(KeyCode.F6);
             Program.Frame();
-            Program.Frame(KeyCode.F6);
+            Program.Tap(KeyCode.F6);
             Assert.True(System.IO.File.Exists(file));
-            Input.ReleaseKey(KeyCode.F6);
-            Program.Frame();
             AssertRestoredAfterOneUpdate(() => Program.Frame(KeyCode.F9));
         }
     }

@@ -11,12 +11,10 @@ namespace GameSave.Tests
 {
     public class StorageTests
     {
-        static Node Saved(SaveContext save)
+        static void Saved(SaveContext save)
         {
-            var node = new Node { Label = "kept" };
-            save.Save(node, "node");
+            save.Save(new Node { Label = "kept" }, "node");
             save.Flush();
-            return node;
         }
 
         [Fact]

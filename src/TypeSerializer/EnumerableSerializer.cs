@@ -12,8 +12,8 @@ namespace SaveIt.TypeSerializer
         public bool IsUsable(Type type)
         {
             // Looked up by name, so any type with an interface named IEnumerable matches. Strings
-            // match too, if this serializer is asked about them first.
-            return type.GetInterface("IEnumerable") != null;
+            // are left to PrimitiveSerializer.
+            return type != typeof(string) && type.GetInterface("IEnumerable") != null;
         }
 
         public void Serialize(object what, SaveContext context)

@@ -113,6 +113,7 @@ namespace GameSave.Tests
                 new List<string> { "x", "y" },
                 new Dictionary<string, int> { { "one", 1 }, { "two", 2 } },
                 new List<Type> { typeof(Transform), typeof(Node) },
+                "s",
             });
 
             Assert.Equal(new[,] { { 1, 2, 3 }, { 4, 5, 6 } }, (int[,])loaded[0]);
@@ -123,6 +124,7 @@ namespace GameSave.Tests
             Assert.Equal(new[] { "x", "y" }, (List<string>)loaded[3]);
             Assert.Equal(2, ((Dictionary<string, int>)loaded[4])["two"]);
             Assert.Equal(new[] { typeof(Transform), typeof(Node) }, (List<Type>)loaded[5]);
+            Assert.Equal("s", loaded[6]);
         }
     }
 }

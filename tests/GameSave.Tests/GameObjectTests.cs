@@ -115,5 +115,23 @@ namespace GameSave.Tests
             Assert.Equal(45, go.GetComponent<Camera>().fieldOfView);
             Assert.Equal(5, go.GetComponent<Stats>().Health);
         }
+
+        [Fact]
+        public void FreshObjectReadsItsSaveableBeforeWhatItLeavesOut()
+        {
+            var go = Make("Fresh", new Vector3(1, 2, 3), 5);
+            var saveable = go.AddComponent<Saveable>();
+            saveable.SaveChildren = false;
+            saveable.MembersToIgnore.Add(new KeyValuePair<Type, List<string>>(typeof(Transform), new List<string> { "localPosition" }));
+
+            var loaded = SaveThenLoad(new[] { go }, null, () => Object.DestroyImmediate(go)).Load<GameObject[]>("objects")[0];
+
+            Assert.NotSame(go, loaded);
+            Assert.False(loaded.GetComponent<Saveable>().SaveChildren);
+            Assert.Equal(new List<string> { "localPosition" }, loaded.GetComponent<Saveable>().MembersToIgnore.Single(pair => pair.Key == typeof(Transform)).Value);
+            Assert.Equal(new Vector3(0, 0, 0), loaded.transform.localPosition);
+            Assert.Equal(new Vector3(2, 2, 2), loaded.transform.localScale);
+            Assert.Equal(5, loaded.GetComponent<Stats>().Health);
+        }
     }
 }

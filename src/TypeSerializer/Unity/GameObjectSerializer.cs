@@ -109,10 +109,11 @@ namespace SaveIt.TypeSerializer.Unity {
 
 			DeserializeMembers(instance, context, null);
 
-			CleanChildren(context, instance);
-
 			int numberOfComponents = context.Load<int>("[ComponentCount]");
-			for (int index = 0; index < numberOfComponents; ++index) {
+			// The saved Saveable is loaded first, so that the children and the other components
+			// see its settings.
+			string saveableType = typeof(Saveable).GetSaveItTypeName();
+			foreach (int index in Enumerable.Range(0, numberOfComponents).OrderBy(index => context.Load<string>("[Component." + index + ".Type]") != saveableType)) {
 				string fullyQualifiedType = context.Load<string>("[Component." + index + ".Type]");
 				Type componentType;
 				if (fullyQualifiedType[0] == '$') {
@@ -127,6 +128,8 @@ namespace SaveIt.TypeSerializer.Unity {
 				}
 				context.LoadComponent("[Component." + index + ".Value]", instance, componentType);
 			}
+
+			CleanChildren(context, instance);
 
 			CleanComponents(context, instance);
 

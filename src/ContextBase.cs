@@ -116,7 +116,7 @@ namespace SaveIt {
 	            "\n\n"
 	        );
 
-	        Debug.Log(message);
+	        Debug.LogError(message + ex);
 	    }
 	}
 }

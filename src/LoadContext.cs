@@ -623,30 +623,35 @@ namespace SaveIt
             // The entry is pushed before deserializing so the type serializer reads the entry's
             // own properties and sets its instance through CurrentInstance.
             objectStack.Push(target);
-            if (instance != null)
+            try
             {
-                CurrentInstance = instance;
-            }
+                if (instance != null)
+                {
+                    CurrentInstance = instance;
+                }
 
-            // A deferred type cannot be created here; the caller has to supply the instance, e.g.
-            // through LoadToInstance.
-            if (CurrentInstance == null && IsDeferredType(type))
+                // A deferred type cannot be created here; the caller has to supply the instance,
+                // e.g. through LoadToInstance.
+                if (CurrentInstance == null && IsDeferredType(type))
+                {
+                    throw new SaveItInvalidOperationException(type.FullName + " has been marked as deferred loading type, " +
+                        "you need to create the instance manually and then use the Fill or WaitForLoad methods.");
+                }
+
+                // The first serializer that accepts the type wins, so the order of the serializer
+                // list decides precedence. With no match the entry is left unfilled.
+                var serializer = serializers.FirstOrDefault(ser => ser.IsUsable(type));
+                if (serializer != null)
+                {
+                    serializer.Deserialize(type, this);
+                }
+            }
+            finally
             {
-                throw new SaveItInvalidOperationException(type.FullName + " has been marked as deferred loading type, " +
-                    "you need to create the instance manually and then use the Fill or WaitForLoad methods.");
+                // The pop has to balance the push before the event check, since FireLoadCompleted
+                // looks at the stack depth; it also runs when loading the entry throws.
+                objectStack.Pop();
             }
-
-            // The first serializer that accepts the type wins, so the order of the serializer list
-            // decides precedence. With no match the entry is left unfilled.
-            var serializer = serializers.FirstOrDefault(ser => ser.IsUsable(type));
-            if (serializer != null)
-            {
-                serializer.Deserialize(type, this);
-            }
-
-            // The pop has to balance the push before the event check, since FireLoadCompleted
-            // looks at the stack depth.
-            objectStack.Pop();
 
             FireLoadCompleted(target.Object);
             return target.Object;

@@ -335,6 +335,7 @@ namespace SaveIt
                 if (!objectStack.Contains(previousState))
                 {
                     var newEntry = new SerializableObject(CreateTypeName(what), previousState.SerializableObject.Id);
+                    newEntry.ReferencedBy = previousState.SerializableObject.ReferencedBy;
                     currEntry = new TableEntry(what, newEntry);
 
                     objectTable.Remove(previousState);
@@ -380,7 +381,7 @@ namespace SaveIt
                     referencedEntry.SerializableObject.ReferencedBy.Remove(tableEntry.SerializableObject.Id);
                     if (referencedEntry.SerializableObject.ReferencedBy.Count == 0)
                     {
-                        if (newProperty == null || (int)oldProperty.Value != (int)newProperty.Value)
+                        if (newProperty == null || newProperty.TypeName != oldProperty.TypeName || (int)oldProperty.Value != (int)newProperty.Value)
                         {
                             OnDeleteTableEntry(referencedEntry);
                         }

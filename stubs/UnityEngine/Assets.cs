@@ -117,5 +117,10 @@ namespace UnityEngine
             }
             levels[miplevel] = (Color[])colors.Clone();
         }
+
+        public void Apply()
+        {
+            // The engine uploads the pixels to the graphics card here; the stand-in has none.
+        }
     }
 }

@@ -43,6 +43,15 @@ namespace GameSave.Tests
         public int Health;
     }
 
+    public class OverwritingSaveContext : SaveContext
+    {
+        public OverwritingSaveContext(MemoryStream stream)
+            : base(new SaveIt.TableSerializer.Memory(stream))
+        {
+            allowReferenceOverwrite = true;
+        }
+    }
+
     public class ContextTests
     {
         static MemoryStream Saved(params (string name, object value)[] values)
@@ -67,6 +76,29 @@ namespace GameSave.Tests
             Assert.Equal(0, loaded.Skipped);
             Assert.False(loaded.SawSkipped);
             Assert.True(loaded.UnknownThrew);
+        }
+
+        [Fact]
+        public void OverwrittenSlotDropsOnlyWhatNothingElseReferences()
+        {
+            foreach (bool overwrite in new[] { false, true })
+            {
+                var stream = new MemoryStream();
+                var save = overwrite ? new OverwritingSaveContext(stream) : SaveContext.ToStream(stream);
+                var shared = new Node { Label = "shared" };
+                save.Save(shared, "a");
+                save.Save(shared, "b");
+                save.Save<Node>(null, "a");
+                save.Save(new Node { Label = "gone" }, "c");
+                save.Save(3, "c");
+                save.Flush();
+                stream.Position = 0;
+
+                var load = LoadContext.FromStream(stream);
+                Assert.Null(load.Load<Node>("a"));
+                Assert.Equal("shared", load.Load<Node>("b").Label);
+                Assert.Equal(3, load.Load<int>("c"));
+            }
         }
 
         [Fact]

@@ -97,6 +97,8 @@ namespace GameSave.Tests
             go.AddComponent<Camera>().fieldOfView = 30;
             var saveable = go.AddComponent<Saveable>();
             saveable.ComponentsToIgnore.Add(typeof(Camera));
+            new GameObject("Wheel").transform.parent = go.transform;
+            new GameObject("Wheel").transform.parent = go.transform;
             saveable.MembersToIgnore.Add(new KeyValuePair<Type, List<string>>(typeof(Transform), new List<string> { "localPosition" }));
 
             var load = SaveThenLoad(new[] { go }, null, () =>
@@ -114,6 +116,7 @@ namespace GameSave.Tests
             Assert.Equal(new Vector3(2, 2, 2), go.transform.localScale);
             Assert.Equal(45, go.GetComponent<Camera>().fieldOfView);
             Assert.Equal(5, go.GetComponent<Stats>().Health);
+            Assert.Equal(2, go.transform.childCount);
         }
 
         [Fact]
@@ -122,12 +125,14 @@ namespace GameSave.Tests
             var go = Make("Fresh", new Vector3(1, 2, 3), 5);
             var saveable = go.AddComponent<Saveable>();
             saveable.SaveChildren = false;
+            saveable.Prefab = new GameObject("Unlisted");
             saveable.MembersToIgnore.Add(new KeyValuePair<Type, List<string>>(typeof(Transform), new List<string> { "localPosition" }));
 
             var loaded = SaveThenLoad(new[] { go }, null, () => Object.DestroyImmediate(go)).Load<GameObject[]>("objects")[0];
 
             Assert.NotSame(go, loaded);
             Assert.False(loaded.GetComponent<Saveable>().SaveChildren);
+            Assert.Equal("Unlisted", loaded.GetComponent<Saveable>().Prefab.name);
             Assert.Equal(new List<string> { "localPosition" }, loaded.GetComponent<Saveable>().MembersToIgnore.Single(pair => pair.Key == typeof(Transform)).Value);
             Assert.Equal(new Vector3(0, 0, 0), loaded.transform.localPosition);
             Assert.Equal(new Vector3(2, 2, 2), loaded.transform.localScale);

@@ -65,7 +65,7 @@ namespace GameSave.Tests
                     System.Threading.Thread.Sleep(10);
                 }
 
-                Assert.Equal("kept", LoadContext.FromWeb(url).Load<Node>("node").Label);
+                Assert.Equal("kept", new LoadContext(url).Load<Node>("node").Label);
             }
         }
 

@@ -81,6 +81,7 @@ namespace GameSave.Tests
             save.Save(new Quaternion(0, 0, 0, 1));
             save.Save(new Color32(1, 2, 3, 4));
             save.Save<string>(null);
+            save.Save(new[] { "t", null });
             save.Save(Mood.Calm, "mood");
             save.Save(a, "cycle");
             save.Flush();
@@ -94,6 +95,7 @@ namespace GameSave.Tests
             Assert.Equal(new Quaternion(0, 0, 0, 1), load.Load<Quaternion>());
             Assert.Equal(new Color32(1, 2, 3, 4), load.Load<Color32>());
             Assert.Null(load.Load<string>());
+            Assert.Equal(new[] { "t", null }, load.Load<string[]>());
             Assert.Equal(Mood.Calm, load.Load<Mood>("mood"));
             var cycle = load.Load<Node>("cycle");
             Assert.Equal("b", cycle.Next.Label);

@@ -27,19 +27,28 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
         public static void WriteArray(Array array, BinaryWriter writer)
         {
             // Header layout: element type name, rank, each dimension length, then all elements in
-            // flattened order.
+            // flattened order. An array holding nulls stores its rank negated, and a flag before
+            // each element that tells whether a value follows.
+            List<object> flat = ArrayHelper.FlattenMulti(array, null, 0, null);
+            bool hasNulls = flat.Contains(null);
+
             writer.Write(array.GetType().GetElementType().GetSaveItTypeName());
-            writer.Write(array.Rank);
+            writer.Write(hasNulls ? -array.Rank : array.Rank);
             for (int i = 0; i < array.Rank; i++)
             {
                 writer.Write(array.GetLength(i));
             }
 
-            List<object> flat = ArrayHelper.Flatten(array);
-
             foreach (var value in flat)
             {
-                WriteValue(value, writer);
+                if (hasNulls)
+                {
+                    writer.Write(value != null);
+                }
+                if (value != null)
+                {
+                    WriteValue(value, writer);
+                }
             }
         }
 
@@ -149,6 +158,11 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
             }
 
             int rank = reader.ReadInt32();
+            bool hasNulls = rank < 0;
+            if (hasNulls)
+            {
+                rank = -rank;
+            }
             if (rank < 1)
             {
                 throw new SaveItInvalidDataException("Invalid array rank " + rank + ".");
@@ -181,15 +195,15 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
             {
                 // Nested array elements carry their own header and are read recursively through
                 // ReadArray.
-                var value = ReadValue(reader, type);
+                var value = hasNulls && !reader.ReadBoolean() ? null : ReadValue(reader, type);
                 flat.Add(value);
             }
 
             var destination = Array.CreateInstance(type, dimensions.ToArray());
 
             int incrementor = 0;
-            // Refills the flat list into the multidimensional array in the same order Flatten
-            // produced it.
+            // Refills the flat list into the multidimensional array in the same order
+            // FlattenMulti produced it.
             ArrayHelper.Dimensionalize(flat.ToArray(), destination, 0, ref incrementor, null);
 
             return destination;

@@ -36,18 +36,20 @@ namespace SaveIt.TypeSerializer.Unity {
 			if (saveable != null && saveable.Prefab != null) {
 				ResourceEntry[] resourceEntries = context.ResourceEntries;
 				// The match needs both the prefab's name and the GameObject type name; if no entry
-				// matches, resourceEntry is null and the next line throws.
+				// matches, no prefab path is saved.
 				ResourceEntry resourceEntry = resourceEntries.FirstOrDefault(entry => entry.Name == saveable.Prefab.name
 				                                                                      &&
 				                                                                      entry.TypeName ==
 				                                                                      typeof (GameObject).FullName);
-				context.Save(resourceEntry.Name, "[PrefabPath]");
+				if (resourceEntry != null) {
+					context.Save(resourceEntry.Name, "[PrefabPath]");
+				}
 			}
 
 			// children
 			if (saveable == null || saveable.SaveChildren) {
-				// Children are recorded by name only, so two children with the same name resolve
-				// to the same Transform on load.
+				// Children are recorded by name only; on load, children with the same name are
+				// matched in order.
 				context.Save(instance.transform.childCount, "[ChildCount]");
 				for (int index = 0; index < instance.transform.childCount; ++index) {
 					context.Save(instance.transform.GetChild(index).name, "[Child." + index + "]");
@@ -166,13 +168,17 @@ namespace SaveIt.TypeSerializer.Unity {
 			UnityEngine.Component[] instanceComponents = instance.GetComponents<UnityEngine.Component>();
 			var componentsToDestroy = instanceComponents.Except(serializedComponents)
 				.Where(c => saveable == null || !saveable.ComponentsToIgnore.Contains(c.GetType())).ToArray();
-			// Repeats until every entry reports destroyed, since DestroyImmediate can fail while
-			// another component still depends on it.
+			// Repeats while a pass destroys something, since DestroyImmediate can fail while
+			// another component still depends on it; what can never be destroyed is left.
 			while (componentsToDestroy.Any(c => c != null)) {
+				int left = componentsToDestroy.Count(c => c != null);
 				foreach (var component in componentsToDestroy) {
 					if (saveable == null || !saveable.ComponentsToIgnore.Contains(component.GetType())) {
 						Object.DestroyImmediate(component);
 					}
+				}
+				if (componentsToDestroy.Count(c => c != null) == left) {
+					break;
 				}
 			}
 		}
@@ -188,7 +194,8 @@ namespace SaveIt.TypeSerializer.Unity {
 				var serializedChildren = new List<Transform>();
 				for (int index = 0; index < numberOfChildren; ++index) {
 					string childName = context.Load<string>("[Child." + index + "]");
-					Transform child = instance.transform.Find(childName);
+					Transform child = Enumerable.Range(0, instance.transform.childCount).Select(instance.transform.GetChild)
+						.FirstOrDefault(candidate => candidate.name == childName && !serializedChildren.Contains(candidate));
 					if (child) {
 						serializedChildren.Add(child);
 					}

@@ -55,6 +55,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
                     Color[] mipData = context.Load<Color[]>();
                     tex.SetPixels(mipData, i);
                 }
+                tex.Apply();
 
                 return tex;
             }

@@ -190,20 +190,19 @@ namespace SaveIt.TypeSerializer.Unity {
 		private static void CleanChildren(LoadContext context, GameObject instance) {
 			Saveable saveable = instance.GetComponent<Saveable>();
 			if (saveable == null || saveable.SaveChildren) {
+				var instanceChildren = new List<Transform>();
+				for (int index = 0; index < instance.transform.childCount; ++index) {
+					instanceChildren.Add(instance.transform.GetChild(index));
+				}
+
 				int numberOfChildren = context.Load<int>("[ChildCount]");
 				var serializedChildren = new List<Transform>();
 				for (int index = 0; index < numberOfChildren; ++index) {
 					string childName = context.Load<string>("[Child." + index + "]");
-					Transform child = Enumerable.Range(0, instance.transform.childCount).Select(instance.transform.GetChild)
-						.FirstOrDefault(candidate => candidate.name == childName && !serializedChildren.Contains(candidate));
+					Transform child = instanceChildren.FirstOrDefault(candidate => candidate.name == childName && !serializedChildren.Contains(candidate));
 					if (child) {
 						serializedChildren.Add(child);
 					}
-				}
-
-				var instanceChildren = new List<Transform>();
-				for (int index = 0; index < instance.transform.childCount; ++index) {
-					instanceChildren.Add(instance.transform.GetChild(index));
 				}
 
 				var childrenToDestroy = instanceChildren.Except(serializedChildren).ToArray();

@@ -531,35 +531,35 @@ namespace SaveIt
         {
             for (int i = 0; i < source.GetLength(rank); i++)
             {
-                var tmp = new List<int>(indicies);
-                tmp.Add(i);
+                var newIndicies = new List<int>(indicies);
+                newIndicies.Add(i);
 
                 if (rank < source.Rank - 1)
                 {
-                    ConvertReferenceArray(source, destination, rank + 1, tmp);
+                    ConvertReferenceArray(source, destination, rank + 1, newIndicies);
                 }
                 else
                 {
-                    var value = (int)source.GetValue(tmp.ToArray());
+                    var value = (int)source.GetValue(newIndicies.ToArray());
 
                     // An id of -1 marks a null element in the array.
                     if (value != -1)
                     {
-                        // Deferred element types are filled later through a callback; tmp is a
-                        // fresh list for each element so each callback keeps its own index.
+                        // Deferred element types are filled later through a callback; newIndicies is
+                        // a fresh list for each element so each callback keeps its own index.
                         if (IsDeferredType(destination.GetType().GetElementType()))
                         {
-                            WaitForLoad(value, loaded => destination.SetValue(loaded, tmp.ToArray()));
+                            WaitForLoad(value, loaded => destination.SetValue(loaded, newIndicies.ToArray()));
                         }
                         else
                         {
                             var loaded = Load(value);
-                            destination.SetValue(loaded, tmp.ToArray());
+                            destination.SetValue(loaded, newIndicies.ToArray());
                         }
                     }
                     else
                     {
-                        destination.SetValue(null, tmp.ToArray());
+                        destination.SetValue(null, newIndicies.ToArray());
                     }
                 }
             }
@@ -709,7 +709,7 @@ namespace SaveIt
             }
 
             // Looks for an instance method Load(LoadContext, ref bool); the bool comes back false
-            // when the object accepts the load.
+            // when the object has loaded itself.
             var method = CurrentInstance.GetType().GetMethod("Load",
                 BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                 null, new Type[] { typeof(LoadContext), typeof(bool).MakeByRefType() }, null);
@@ -718,13 +718,13 @@ namespace SaveIt
             {
                 try
                 {
-                    bool cancelled = true;
-                    var arguments = new object[] { this, cancelled };
+                    bool allowDeserialization = true;
+                    var arguments = new object[] { this, allowDeserialization };
                     method.Invoke(CurrentInstance, arguments);
                     // A by-ref argument is copied back into the argument array after Invoke, so it
                     // is read from there and not from the local.
-                    cancelled = (bool)arguments[1];
-                    return !cancelled;
+                    allowDeserialization = (bool)arguments[1];
+                    return !allowDeserialization;
                 }
                 catch (TargetInvocationException exception)
                 {

@@ -411,14 +411,14 @@ namespace SaveIt
 
         public bool RunObjectSaveMethod()
         {
-            TableEntry config = objectStack.Peek();
-            if (config == null || config.Object == null)
+            TableEntry tableEntry = objectStack.Peek();
+            if (tableEntry == null || tableEntry.Object == null)
             {
                 return false;
             }
             else
             {
-                MethodInfo methodInfo = config.Object.GetType().GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, new Type[] { typeof(SaveContext), typeof(bool).MakeByRefType() }, null);
+                MethodInfo methodInfo = tableEntry.Object.GetType().GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, new Type[] { typeof(SaveContext), typeof(bool).MakeByRefType() }, null);
 
                 if (methodInfo != null)
                 {
@@ -426,7 +426,7 @@ namespace SaveIt
                     {
                         bool allowSerialization = true;
                         object[] parameters = new object[] { this, allowSerialization };
-                        methodInfo.Invoke(config.Object, parameters);
+                        methodInfo.Invoke(tableEntry.Object, parameters);
                         allowSerialization = (bool)parameters[1];
                         return !allowSerialization;
                     }

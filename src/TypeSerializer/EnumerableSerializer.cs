@@ -64,13 +64,13 @@ namespace SaveIt.TypeSerializer
                     {
                         // Dictionary entries come back as boxed KeyValuePair objects, so Key and
                         // Value are read by reflection. A duplicate key makes Add throw.
-                        var raw_type = rawValues[i].GetType();
-                        var prop_key = raw_type.GetProperty("Key");
-                        var prop_value = raw_type.GetProperty("Value");
-                        var kvp_key = prop_key.GetValue(rawValues[i], null);
-                        var kvp_value = prop_value.GetValue(rawValues[i], null);
+                        var rawType = rawValues[i].GetType();
+                        var keyProperty = rawType.GetProperty("Key");
+                        var valueProperty = rawType.GetProperty("Value");
+                        var key = keyProperty.GetValue(rawValues[i], null);
+                        var value = valueProperty.GetValue(rawValues[i], null);
 
-                        dict.Add(kvp_key, kvp_value);
+                        dict.Add(key, value);
                     }
                 }
             };

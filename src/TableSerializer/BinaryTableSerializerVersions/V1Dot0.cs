@@ -67,18 +67,18 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
                 Property property = new Property();
                 entry.Properties.Add(property);
                 property.Name = reader.ReadString();
-                bool b = reader.ReadBoolean();
+                bool hasValue = reader.ReadBoolean();
 
-                if (b)
+                if (hasValue)
                 {
                     property.TypeName = reader.ReadString();
                     string typeName = reader.ReadString();
-                    var typeType = System.Type.GetType(typeName);
-                    if (typeType == null)
+                    var valueType = System.Type.GetType(typeName);
+                    if (valueType == null)
                     {
                         Debug.LogError("" + typeName + " is no valid type.");
                     }
-                    property.Value = Helper.ReadValue(reader, typeType);
+                    property.Value = Helper.ReadValue(reader, valueType);
                 }
 
             }

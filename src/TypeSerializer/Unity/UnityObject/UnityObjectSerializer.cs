@@ -77,9 +77,9 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
         {
             string resourceName = GetResourceName((UnityEngine.Object)what);
             
-            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((entry2)=> 
-                entry2.Resource == (UnityEngine.Object)what || 
-                (resourceName == entry2.Name && what.GetType().FullName == entry2.TypeName));
+            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((candidate)=> 
+                candidate.Resource == (UnityEngine.Object)what || 
+                (resourceName == candidate.Name && what.GetType().FullName == candidate.TypeName));
 
             if (entry == null)
             {
@@ -129,8 +129,8 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
                 primitives = list.ToArray();
             }
 
-            var primitive = primitives.FirstOrDefault((primitive_) =>
-                GetResourceName(primitive_) == GetResourceName((UnityEngine.Object)what)
+            var primitive = primitives.FirstOrDefault((candidate) =>
+                GetResourceName(candidate) == GetResourceName((UnityEngine.Object)what)
                 );
 
             if(primitive == null)
@@ -151,9 +151,9 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 
         public bool CanGetInstanceFromSaveItComponent(ContextBase context, Type type, string name)
         {
-            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((entry2) =>
-                (entry2.Name == name) &&
-                (entry2.TypeName == type.FullName));
+            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((candidate) =>
+                (candidate.Name == name) &&
+                (candidate.TypeName == type.FullName));
 
             return entry != null;
         }
@@ -170,9 +170,9 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
 
 
 
-            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((entry2) => 
-                (entry2.Name == name) &&
-                (entry2.TypeName == type.FullName));
+            ResourceEntry entry = context.ResourceEntries.FirstOrDefault((candidate) => 
+                (candidate.Name == name) &&
+                (candidate.TypeName == type.FullName));
 
             if (entry != null)
             {

@@ -29,13 +29,9 @@ namespace SaveIt {
 			var acc = new List<object>();
 			
 			foreach (var element in array) {
-				var isNotNullElement = element != null;
-				if (isNotNullElement) {
-					var isArray = element is Array;
-					if (isArray) {
-						var theArray = (Array)element;
-						var arrayFlattened = Flatten(theArray);
-						foreach (var flattenedElement in arrayFlattened) acc.Add(flattenedElement);
+				if (element != null) {
+					if (element is Array) {
+						foreach (var flattenedElement in Flatten((Array)element)) acc.Add(flattenedElement);
 					} else acc.Add(element);
 				}
 			}

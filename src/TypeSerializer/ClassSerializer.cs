@@ -55,13 +55,12 @@ namespace SaveIt.TypeSerializer {
 		protected void DeserializeMembers(object instance, LoadContext context, IEnumerable<string> forbiddenMemberNames) {
 			foreach (var field in GetFields(instance.GetType())) {
 				if (forbiddenMemberNames == null || !forbiddenMemberNames.Contains(field.Name)) {
-					var fieldTmp = field;
-					var element = "member:" + fieldTmp.Name;
+					var element = "member:" + field.Name;
 					if (context.Exists(element)) {
 						context.Load(element,
 						             (object value) => {
 							try {
-								fieldTmp.SetValue(instance, value);
+								field.SetValue(instance, value);
 							} catch {
 								UnityEngine.Debug.LogError(instance.GetType().Name + ": " + element + " : " + instance);
 							}
@@ -72,14 +71,13 @@ namespace SaveIt.TypeSerializer {
 			
 			foreach (var property in this.GetProperties(instance.GetType())) {
 				if (forbiddenMemberNames == null || !forbiddenMemberNames.Contains(property.Name)) {
-					var propertyTmp = property;
-					var element = "member:" + propertyTmp.Name;
+					var element = "member:" + property.Name;
 					
 					if (context.Exists(element)) {
 						context.Load(element,
 						             (object value) => {
 							try {
-								propertyTmp.SetValue(instance, value, null);
+								property.SetValue(instance, value, null);
 							} catch {
 								UnityEngine.Debug.LogError(instance.GetType().Name + ": " + element + " : " + instance);
 							}

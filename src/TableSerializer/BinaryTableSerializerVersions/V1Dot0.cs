@@ -24,7 +24,6 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
             foreach (Property property in entry.Properties)
             {
                 writer.Write(property.Name);
-                long pos = writer.BaseStream.Position;
 
                 if (property.Value != null)
                 {
@@ -76,7 +75,7 @@ namespace SaveIt.TableSerializer.BinaryTableSerializerVersions
                     var valueType = System.Type.GetType(typeName);
                     if (valueType == null)
                     {
-                        Debug.LogError("" + typeName + " is no valid type.");
+                        Debug.LogError(typeName + " is no valid type.");
                     }
                     property.Value = Helper.ReadValue(reader, valueType);
                 }

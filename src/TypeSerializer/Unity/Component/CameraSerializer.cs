@@ -29,10 +29,6 @@ namespace SaveIt.TypeSerializer.Unity.Component
         public override void Deserialize(Type type, LoadContext context)
         {
             base.Deserialize(type, context);
-
-            // Nothing is done with camera after this cast, so this override acts like the base
-            // Deserialize.
-            var camera = (UnityEngine.Camera)context.CurrentInstance;
         }
     }
 }

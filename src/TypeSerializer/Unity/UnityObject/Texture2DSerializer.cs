@@ -48,7 +48,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
                 var format = context.Load<TextureFormat>();
                 int mipMapCount = context.Load<int>();
 
-                Texture2D tex = new Texture2D(width, height, format, (mipMapCount<=1?false:true));
+                Texture2D tex = new Texture2D(width, height, format, mipMapCount > 1);
 
                 for (int i = 0; i < mipMapCount; ++i)
                 {

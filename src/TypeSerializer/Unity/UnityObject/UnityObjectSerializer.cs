@@ -130,7 +130,7 @@ namespace SaveIt.TypeSerializer.Unity.UnityObject
             }
 
             var primitive = primitives.FirstOrDefault((candidate) =>
-                GetResourceName(candidate) == GetResourceName((UnityEngine.Object)what)
+                GetResourceName(candidate) == resourceName
                 );
 
             if(primitive == null)

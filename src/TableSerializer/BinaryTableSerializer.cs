@@ -18,7 +18,7 @@ namespace SaveIt.TableSerializer
         public const int VERSION = 2;
         /// <summary>
         /// Writers always stamp VERSION. ReadHeader replaces it with the version found in the file,
-        /// and every version up to 2 is read by the same V1Dot0 code.
+        /// and every version up to VERSION is read by the same V1Dot0 code.
         /// </summary>
         private int version = VERSION;
 
@@ -95,7 +95,7 @@ namespace SaveIt.TableSerializer
         {
             BinaryWriter writer = new BinaryWriter(stream);
 
-            if (version <= 2)
+            if (version <= VERSION)
                 BinaryTableSerializerVersions.V1Dot0.Serialize(writer, table);
             else
                 throw new SaveItInvalidDataException("Unsupported file version: " + version);
@@ -105,7 +105,7 @@ namespace SaveIt.TableSerializer
         {
             BinaryReader reader = new BinaryReader(stream);
 
-            if (version <= 2)
+            if (version <= VERSION)
                 return BinaryTableSerializerVersions.V1Dot0.Deserialize(reader);
             else
                 throw new SaveItInvalidDataException("Unsupported file version: " + version);
